@@ -1,0 +1,18 @@
+using System;
+using System.ServiceModel;
+
+namespace KactusDiscovery
+{
+    // Abre un canal WCF del contrato T hacia el servidor de aplicaciones Kactus.
+    public class ServiceWrapper<T>
+    {
+        public T Channel { get; private set; }
+
+        public ServiceWrapper(string pStServidor, string pStPuerto)
+        {
+            NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
+            EndpointAddress direccion = new EndpointAddress("net.tcp://" + pStServidor + ":" + pStPuerto + "/KNmUlgpaWCF");
+            Channel = new ChannelFactory<T>(binding, direccion).CreateChannel();
+        }
+    }
+}
