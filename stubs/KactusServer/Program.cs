@@ -4,7 +4,10 @@
 // Its answers are made from what each call sends; it keeps no data. Mono's WCF formatter ignores
 // [ServiceKnownType], so an object that holds an object[] can't cross it: Procesar reads and writes
 // the message bodies itself with a DataContractSerializer that knows object[], and calls the
-// IKactusService operation that the message's Action names.
+// IKactusService operation that the message's Action names. Mono's listener also ignores the
+// binding's ReceiveTimeout (it keeps WCF's default 10 minutes), so a timer per session aborts a
+// session after IDLE_SECONDS without a call, as the real server's ReceiveTimeout does; and it
+// sends no fault for an exception thrown here, so Procesar returns the fault message itself.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -30,7 +33,9 @@ namespace KactusServer
     public class Servicio : IMensajes, IKactusService
     {
         const string Ns = "http://kactus";
+        static TimeSpan inactividad = TimeSpan.FromMinutes(10);
         bool logueado;
+        Timer reloj;
         List<string> proveedores = new List<string>();
 
         static DataContractSerializer Serializador(Type tipo, string nombre)
@@ -46,6 +51,12 @@ namespace KactusServer
 
         public Message Procesar(Message peticion)
         {
+            IContextChannel sesion = OperationContext.Current.Channel;
+            if (reloj == null)
+            {
+                reloj = new Timer(e => sesion.Abort());
+            }
+            reloj.Change(inactividad, Timeout.InfiniteTimeSpan);
             MethodInfo metodo = typeof(IKactusService).GetMethods().First(m => m.GetCustomAttribute<OperationContractAttribute>().Action == peticion.Headers.Action);
             ParameterInfo[] entrada = metodo.GetParameters().Where(p => !p.IsOut).ToArray();
             object[] args = new object[metodo.GetParameters().Length];
@@ -59,7 +70,7 @@ namespace KactusServer
 
             if (!logueado && metodo.Name != "ProgramLogin")
             {
-                throw new FaultException("Sesión no iniciada");
+                return Message.CreateMessage(peticion.Version, MessageFault.CreateFault(new FaultCode("Sender"), "Sesión no iniciada"), null);
             }
             ParameterInfo proveedor = entrada.FirstOrDefault(p => p.Name == "ProviderName");
             if (proveedor != null && !proveedores.Contains((string)args[proveedor.Position]))
@@ -185,8 +196,9 @@ namespace KactusServer
             NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
             if (args.Length > 1)
             {
-                binding.ReceiveTimeout = TimeSpan.FromSeconds(int.Parse(args[1]));
+                inactividad = TimeSpan.FromSeconds(int.Parse(args[1]));
             }
+            binding.ReceiveTimeout = inactividad;
             string direccion = "net.tcp://127.0.0.1:" + args[0] + "/KNmUlgpaWCF";
             ServiceHost host = new ServiceHost(typeof(Servicio));
             host.AddServiceEndpoint(typeof(IMensajes), binding, direccion);
