@@ -58,8 +58,9 @@ namespace KactusServer
             }
             reloj.Change(inactividad, Timeout.InfiniteTimeSpan);
             MethodInfo metodo = typeof(IKactusService).GetMethods().First(m => m.GetCustomAttribute<OperationContractAttribute>().Action == peticion.Headers.Action);
-            ParameterInfo[] entrada = metodo.GetParameters().Where(p => !p.IsOut).ToArray();
-            object[] args = new object[metodo.GetParameters().Length];
+            ParameterInfo[] parametros = metodo.GetParameters();
+            ParameterInfo[] entrada = parametros.Where(p => !p.IsOut).ToArray();
+            object[] args = new object[parametros.Length];
             XmlDictionaryReader lector = peticion.GetReaderAtBodyContents();
             lector.ReadStartElement(metodo.Name, Ns);
             foreach (ParameterInfo p in entrada)
@@ -87,7 +88,7 @@ namespace KactusServer
                 {
                     Serializador(metodo.ReturnType, metodo.Name + "Result").WriteObject(escritor, resultado);
                 }
-                foreach (ParameterInfo p in metodo.GetParameters().Where(p => p.ParameterType.IsByRef))
+                foreach (ParameterInfo p in parametros.Where(p => p.ParameterType.IsByRef))
                 {
                     Serializador(p.ParameterType, p.Name).WriteObject(escritor, args[p.Position]);
                 }
