@@ -1,6 +1,6 @@
 // Stand-in for the Kactus application server (the WCF service behind IKactusService,
 // ServiceReference.IKNmUlgpaWCF), which cannot be had here. Run under Mono:
-//     mono KactusServer.exe PORT [IDLE_SECONDS]
+//     mono KactusServer.exe PORT CERTIFICATE.pfx [IDLE_SECONDS]
 // Its answers are made from what each call sends; it keeps no data. Mono's WCF formatter ignores
 // [ServiceKnownType], so an object that holds an object[] can't cross it: Procesar reads and writes
 // the message bodies itself with a DataContractSerializer that knows object[], and calls the
@@ -8,12 +8,20 @@
 // binding's ReceiveTimeout (it keeps WCF's default 10 minutes), so a timer per session aborts a
 // session after IDLE_SECONDS without a call, as the real server's ReceiveTimeout does; and it
 // sends no fault for an exception thrown here, so Procesar returns the fault message itself.
+// Mono's net.tcp has no transport security (an upgrade request throws NotImplementedException),
+// so the service listens on a second loopback port and Atender does the TLS of PORT in front of it,
+// with the certificate of the .pfx file (no password).
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Serialization;
+using System.Security.Authentication;
+using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Threading;
@@ -192,20 +200,71 @@ namespace KactusServer
             return 0;
         }
 
+        // Pasa a pCopia los pInBytes siguientes de pFlujo; con pInBytes < 0, un tamaño de 7 bits por
+        // byte seguido de otros tantos bytes, como los escribe el preámbulo de net.tcp.
+        static void Copiar(Stream pFlujo, Stream pCopia, int pInBytes)
+        {
+            int tamano = 0;
+            for (int i = 0; pInBytes < 0; i += 7)
+            {
+                int b = pFlujo.ReadByte();
+                pCopia.WriteByte((byte)b);
+                tamano |= (b & 0x7F) << i;
+                pInBytes = b < 0x80 ? tamano : pInBytes;
+            }
+            byte[] bytes = new BinaryReader(pFlujo).ReadBytes(pInBytes);
+            pCopia.Write(bytes, 0, bytes.Length);
+        }
+
+        // Pasa al servicio el preámbulo (versión, modo, via y codificación) hasta la petición de
+        // TLS, la acepta y desde ahí pasa todo por el SslStream. Una conexión sin TLS se cierra.
+        static void Atender(TcpClient pCliente, int pInPuertoServicio, X509Certificate2 pCertificado)
+        {
+            using (TcpClient servicio = new TcpClient("127.0.0.1", pInPuertoServicio))
+            using (NetworkStream cliente = pCliente.GetStream())
+            {
+                NetworkStream interno = servicio.GetStream();
+                Copiar(cliente, interno, 6);
+                Copiar(cliente, interno, -1);
+                Copiar(cliente, interno, 2);
+                if (cliente.ReadByte() != 0x09)
+                {
+                    return;
+                }
+                Copiar(cliente, Stream.Null, -1);
+                cliente.WriteByte(0x0A);
+                SslStream tls = new SslStream(cliente);
+                tls.AuthenticateAsServer(pCertificado, false, SslProtocols.Tls12, false);
+                new Thread(() => { try { interno.CopyTo(tls); } catch (Exception) { } pCliente.Close(); }).Start();
+                tls.CopyTo(interno);
+            }
+        }
+
         static void Main(string[] args)
         {
             NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
-            if (args.Length > 1)
+            if (args.Length > 2)
             {
-                inactividad = TimeSpan.FromSeconds(int.Parse(args[1]));
+                inactividad = TimeSpan.FromSeconds(int.Parse(args[2]));
             }
             binding.ReceiveTimeout = inactividad;
+            X509Certificate2 certificado = new X509Certificate2(args[1], "");
+            TcpListener escucha = new TcpListener(IPAddress.Loopback, 0);
+            escucha.Start();
+            int puertoServicio = ((IPEndPoint)escucha.LocalEndpoint).Port;
+            escucha.Stop();
             string direccion = "net.tcp://127.0.0.1:" + args[0] + "/KNmUlgpaWCF";
             ServiceHost host = new ServiceHost(typeof(Servicio));
-            host.AddServiceEndpoint(typeof(IMensajes), binding, direccion);
+            host.AddServiceEndpoint(typeof(IMensajes), binding, direccion, new Uri("net.tcp://127.0.0.1:" + puertoServicio + "/KNmUlgpaWCF"));
             host.Open();
+            escucha = new TcpListener(IPAddress.Loopback, int.Parse(args[0]));
+            escucha.Start();
             Console.WriteLine("Escuchando en " + direccion);
-            Thread.Sleep(Timeout.Infinite);
+            while (true)
+            {
+                TcpClient cliente = escucha.AcceptTcpClient();
+                new Thread(() => { try { Atender(cliente, puertoServicio, certificado); } catch (Exception) { } }).Start();
+            }
         }
     }
 }

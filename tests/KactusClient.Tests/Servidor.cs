@@ -28,7 +28,8 @@ namespace KactusClient.Tests
             Puerto = ((IPEndPoint)libre.LocalEndpoint).Port.ToString();
             libre.Stop();
             string carpeta = AppContext.BaseDirectory.Replace(Path.Combine("tests", "KactusClient.Tests"), Path.Combine("stubs", "KactusServer"));
-            ProcessStartInfo inicio = new ProcessStartInfo("mono", Path.Combine(carpeta.Replace("net10.0", "net48"), "KactusServer.exe") + " " + Puerto + " " + pStInactividad);
+            carpeta = carpeta.Replace("net10.0", "net48");
+            ProcessStartInfo inicio = new ProcessStartInfo("mono", Path.Combine(carpeta, "KactusServer.exe") + " " + Puerto + " " + Path.Combine(carpeta, "localhost.pfx") + " " + pStInactividad);
             inicio.RedirectStandardOutput = true;
             proceso = Process.Start(inicio);
             proceso.OutputDataReceived += (s, e) => { lock (lineas) lineas.Add(e.Data); };
