@@ -23,6 +23,10 @@ namespace KactusClient.Tests
             Assert.Equal(new object[] { "ana" }, datos);
             Assert.Equal(1, gateway.ProgramLogin(new object[] { "", "secreta" }, out datos, out error));
             Assert.Equal("Falta el usuario", error);
+
+            gateway.Set_Appserver("127.0.0.1", servidor.Puerto);
+            Assert.Equal(1, gateway.ProgramLogin(new object[] { "ana", "secreta" }, out datos, out error));
+            Assert.Contains("localhost", error);
         }
 
         [Fact]
