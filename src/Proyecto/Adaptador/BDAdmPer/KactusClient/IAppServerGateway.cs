@@ -8,7 +8,7 @@ namespace KactusClient
     [GuidAttribute("81410534-F3D0-49DD-A5CF-154987366DF0")]    
     public interface IAppServerGateway
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string pStServidor, string pStPuerto);
 
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
 
