@@ -104,21 +104,21 @@ namespace KactusClient
                 Params = "";
             }
 
-            object[] objParameterse;
+            object[] objParameters;
             if ((Params is object[]) && ((Params is DBNull) == false))
             {
-                objParameterse = (object[])Params;
+                objParameters = (object[])Params;
             }
             else
             {
-                objParameterse = new object[1];
-                objParameterse[0] = Params;
+                objParameters = new object[1];
+                objParameters[0] = Params;
             }
 
             try
             {
                 object data;
-                data = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objParameterse, ref OwnerData);
+                data = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objParameters, ref OwnerData);
                 Params = "";
                 return data;
             }
@@ -130,7 +130,7 @@ namespace KactusClient
             {
                 InicializaServer();
                 object data;
-                data = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objParameterse, ref OwnerData);
+                data = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objParameters, ref OwnerData);
                 Params = "";
                 return data;
             }
@@ -138,7 +138,7 @@ namespace KactusClient
             {
                 InicializaServer();
                 object data;
-                data = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objParameterse, ref OwnerData);
+                data = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objParameters, ref OwnerData);
                 Params = "";
                 return data;
             }
