@@ -288,9 +288,8 @@ namespace KactusClient
             try
             {
                 g_data_in = p_data_in;
-                object[] p_data_in1 = (object[])p_data_in;
                 object[] p_data_out1;
-                int ok = com.ProgramLogin(p_data_in1, out p_data_out1, out p_txtError);
+                int ok = com.ProgramLogin((object[])p_data_in, out p_data_out1, out p_txtError);
                 p_data_out = p_data_out1;
                 return ok;
             }
@@ -406,9 +405,8 @@ namespace KactusClient
         {
             try
             {
-                object[] pArrPrograma1 = (object[])pArrPrograma;
                 object[] pDataOUT1;
-                com.BuscarPathProgramaArreglo(pArrPrograma1, pStParams, pStTipUsua, pStCodUsua, out pDataOUT1);
+                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out pDataOUT1);
                 pDataOUT = pDataOUT1;
             }
             catch (FaultException e)
@@ -433,9 +431,7 @@ namespace KactusClient
         {
             try
             {
-                object[] objDataIN = (object[])pDataIN;
-                int ok = com.GenerarRMT(objDataIN);
-                return ok;
+                return com.GenerarRMT((object[])pDataIN);
             }
             catch (FaultException e)
             {
@@ -459,8 +455,7 @@ namespace KactusClient
         {
             try
             {
-                object[] pDataIN1 = (object[])pDataIN;                
-                com.AsignaEmpresa(pDataIN1);                
+                com.AsignaEmpresa((object[])pDataIN);
             }
             catch (FaultException e)
             {
@@ -484,9 +479,8 @@ namespace KactusClient
         {
             try
             {
-                object[] pDataIN1 = (object[])pDataIN;
                 object[] pDataOUT1;
-                int ok = com.EjecutarSQL(pDataIN1, out pDataOUT1, out pStError);
+                int ok = com.EjecutarSQL((object[])pDataIN, out pDataOUT1, out pStError);
                 pDataOUT = pDataOUT1;
                 return ok;
             }
@@ -497,18 +491,16 @@ namespace KactusClient
             catch (System.ServiceModel.CommunicationException)
             {
                 InicializaServer();
-                object[] pDataIN1 = (object[])pDataIN;
                 object[] pDataOUT1;
-                int ok = com.EjecutarSQL(pDataIN1, out pDataOUT1, out pStError);
+                int ok = com.EjecutarSQL((object[])pDataIN, out pDataOUT1, out pStError);
                 pDataOUT = pDataOUT1;
                 return ok;
             }
             catch (TimeoutException)
             {
                 InicializaServer();
-                object[] pDataIN1 = (object[])pDataIN;
                 object[] pDataOUT1;
-                int ok = com.EjecutarSQL(pDataIN1, out pDataOUT1, out pStError);
+                int ok = com.EjecutarSQL((object[])pDataIN, out pDataOUT1, out pStError);
                 pDataOUT = pDataOUT1;
                 return ok;
             }
